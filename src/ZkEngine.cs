@@ -104,8 +104,8 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec {
                 List<AccountChoice> shown;
                 // Callers get copies, never the live list.
                 lock (accountsGate) shown = accounts.Select(x => new AccountChoice { Name = x.Name, Enabled = x.Enabled }).ToList();
-                // Until a session exists, Paused means another copy holds the lock.
-                return new EngineSnapshot { Session = session != null ? session.Snapshot() : new SessionSnapshot { Status = otherInstance ? ZkStatus.Paused : ZkStatus.NotConnected, BaseUrl = "https://journal.example" }, Accounts = shown, Events = log.Recent };
+                // Until a session exists, OtherInstance means another copy holds the lock.
+                return new EngineSnapshot { Session = session != null ? session.Snapshot() : new SessionSnapshot { Status = otherInstance ? ZkStatus.OtherInstance : ZkStatus.NotConnected, BaseUrl = "https://journal.example" }, Accounts = shown, Events = log.Recent };
             }
             /// <summary>
             /// Runs on the thread pool. Errors are logged and cancellation is ignored; it does
@@ -129,7 +129,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec {
             }
             async Task LifetimeAsync() {
                 try {
-                    // Another copy holds the lock: show Paused and idle until cancelled.
+                    // Another copy holds the lock: show OtherInstance and idle until cancelled.
                     if (!await AcquireLockAsync().ConfigureAwait(false)) { otherInstance = true; Publish(); await Task.Delay(Timeout.Infinite, cancel.Token).ConfigureAwait(false); return; }
                     // Construction is retried every 15 s until it succeeds or the run stops.
                     while (!stopping) {

@@ -23,7 +23,13 @@ namespace RenviTec.Tests
         {
             Globals.UserDataDir = Folder = Path.Combine(Path.GetTempPath(), "renvitec-" + Guid.NewGuid().ToString("N"));
             lock (Account.All) { Account.All.Clear(); Account.All.AddRange(accounts); }
+        }
+
+        /// <summary>What the add-on class does at State.Active.</summary>
+        public Engine Start()
+        {
             Assert.True(ZkEngine.Start(Owner));
+            return this;
         }
 
         public static Account Sim(string name) { return new Account { Name = name, Provider = Provider.Simulator, Denomination = Currency.UsDollar }; }

@@ -9,10 +9,25 @@ namespace RenviTec.Tests
     public class JobTests
     {
         [Fact]
+        public void StartStop_SecondCopyShowsOtherInstance()
+        {
+            using (Engine engine = new Engine())
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(engine.File("running.lock")));
+                using (new FileStream(engine.File("running.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+                {
+                    engine.Start();
+                    Engine.WaitFor(() => ZkEngine.Snapshot().Session.Status == ZkStatus.OtherInstance);
+                    Assert.Equal(UiText.OtherInstance, UiText.Status(ZkEngine.Snapshot().Session.Status, null, 0));
+                }
+            }
+        }
+
+        [Fact]
         public void CaptureTrades_RoundTripReachesOutboxAndEvents()
         {
             Account sim = Engine.Sim("Sim101");
-            using (Engine engine = new Engine(sim))
+            using (Engine engine = new Engine(sim).Start())
             {
                 engine.WaitStarted();
                 sim.ApplyFill(Engine.Es, true, 2, 5000.25, 1.20);
