@@ -25,6 +25,14 @@ namespace RenviTec.Tests
             lock (Account.All) { Account.All.Clear(); Account.All.AddRange(accounts); }
         }
 
+        /// <summary>Writes RenviTec/settings.json before the engine starts.</summary>
+        public Engine Settings(string json)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(File("settings.json")));
+            System.IO.File.WriteAllText(File("settings.json"), json);
+            return this;
+        }
+
         /// <summary>What the add-on class does at State.Active.</summary>
         public Engine Start()
         {
