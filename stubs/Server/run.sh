@@ -6,7 +6,8 @@ set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 port=${1:-5443}
 if [ ! -f "$here/localhost.pem" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj /CN=localhost -addext subjectAltName=DNS:localhost \
+  # Mono finds a trusted certificate by its subject, so each new one gets a subject of its own.
+  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/O=RenviTec server stand-in $(date +%s)/CN=localhost" -addext subjectAltName=DNS:localhost \
     -keyout "$here/localhost.key" -out "$here/localhost.pem" 2>/dev/null
   cp "$here/localhost.pem" /usr/local/share/ca-certificates/renvitec-localhost.crt
   update-ca-certificates >/dev/null
