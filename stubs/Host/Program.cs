@@ -120,18 +120,18 @@ namespace NinjaTrader.Host
                 case "connect":
                     if (words.Length < 2) { Console.WriteLine("Usage: connect CODE"); return; }
                     ZkEngine.ConnectAsync(string.Join(" ", words.Skip(1))).Wait();
-                    PrintSession();
+                    PrintSession(ZkEngine.Snapshot().Session);
                     return;
                 case "disconnect":
                     Console.WriteLine(UiText.DisconnectConfirm + " Yes.");
                     ZkEngine.DisconnectAsync().Wait();
-                    PrintSession();
+                    PrintSession(ZkEngine.Snapshot().Session);
                     return;
                 case "trynow":
                     ZkEngine.TryNow();
                     Console.WriteLine("Asked the server again.");
                     Settle();
-                    PrintSession();
+                    PrintSession(ZkEngine.Snapshot().Session);
                     return;
                 case "enable":
                 case "disable":
@@ -142,7 +142,7 @@ namespace NinjaTrader.Host
                     return;
                 case "status":
                     EngineSnapshot snapshot = ZkEngine.Snapshot();
-                    PrintSession();
+                    PrintSession(snapshot.Session);
                     Console.WriteLine("Trades waiting: " + snapshot.Session.Waiting);
                     Console.WriteLine("Accounts:");
                     foreach (AccountChoice choice in snapshot.Accounts) Console.WriteLine("  [" + (choice.Enabled ? "x" : " ") + "] " + choice.Name);
@@ -162,9 +162,8 @@ namespace NinjaTrader.Host
         /// </summary>
         private static void Settle() { Thread.Sleep(500); }
 
-        private static void PrintSession()
+        private static void PrintSession(SessionSnapshot session)
         {
-            SessionSnapshot session = ZkEngine.Snapshot().Session;
             Console.WriteLine(UiText.Status(session.Status, session.EmailMasked, session.NextTryMs));
             if (!string.IsNullOrEmpty(session.Message)) Console.WriteLine(session.Message);
         }
