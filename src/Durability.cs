@@ -348,9 +348,8 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
                 OpenTradesState state;
                 if (Json.TryRead(files.Read(path), out state) && state.Version == 1 && state.PendingClosed != null)
                 {
-                    // Open trades are never restored. Only pending closed trades and their
-                    // provenance survive a reload.
-                    state.OpenTrades = new List<OpenTrade>();
+                    // Open trades, pending closed trades and their provenance survive a reload.
+                    state.OpenTrades = state.OpenTrades ?? new List<OpenTrade>();
                     state.PendingProvenance = state.PendingProvenance ?? new List<PendingProvenance>();
                     state.Invalidated = state.Invalidated ?? new List<string>();
                     // Each reloaded record gets its provenance back by Key, or null if none was
@@ -372,9 +371,8 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
         }
         public bool Save(OpenTradesState state)
         {
-            // This replaces the caller's OpenTrades with an empty list, so open trades are never
-            // written to disk. Callers must not rely on state.OpenTrades after saving.
-            state.OpenTrades = new List<OpenTrade>();
+            // A missing OpenTrades list is saved as an empty one.
+            state.OpenTrades = state.OpenTrades ?? new List<OpenTrade>();
             // Failure is reported through the return value, not an exception.
             try { files.Write(path, Json.Write(state)); return true; }
             catch (Exception) { log("Could not save a RenviTec file. We try again soon."); return false; }

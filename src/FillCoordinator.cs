@@ -25,6 +25,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
             outbox = queue;
             OpenTradesState state = openFile.Load();
             pending = state.PendingClosed;
+            Builder.Restore(state.OpenTrades);
             // Saved invalidations reach the outbox before pending is filtered against them.
             outbox.ImportInvalidations(state.Invalidated, state.BlockAll);
             DropInvalidated();
@@ -95,7 +96,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
         public void Resync(string account, IEnumerable<PositionSnapshot> positions, IEnumerable<string> executionIds)
         {
             Resync(account, new AccountSnapshot(positions,
-                executionIds.Select(id => new ExecutionEvidence { ExecId = id }), true));
+                executionIds.Select(id => Builder.Evidence(account, id)), true));
         }
 
         public void Resync(string account, AccountSnapshot snapshot)
@@ -143,7 +144,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
         {
             return new OpenTradesState
             {
-                OpenTrades = new List<OpenTrade>(),
+                OpenTrades = Builder.Open,
                 PendingClosed = pending.ToList(),
                 PendingProvenance = pending.Select(x => new PendingProvenance
                 { Key = x.Key, Provenance = x.Provenance }).ToList(),

@@ -135,10 +135,10 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
                 // If two accounts share a name, the last one listed wins.
                 var selected = all.Where(x => settings.IsEnabled(x.Name)).GroupBy(x => x.Name)
                     .ToDictionary(x => x.Key, x => x.Last(), System.StringComparer.Ordinal);
-                enabledNames = new System.Collections.Generic.HashSet<string>(selected.Keys, System.StringComparer.Ordinal);
                 lock (gate)
                 {
                     if (stopped) return;
+                    enabledNames = new System.Collections.Generic.HashSet<string>(selected.Keys, System.StringComparer.Ordinal);
                     identities.Update(selected);
                     foreach (var name in subscriptions.Keys.ToList())
                     {

@@ -41,6 +41,17 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
         public List<OpenTrade> Open => open.Values.ToList();
         public int SeenCount => seen.Count;
 
+        // Open trades saved before a restart come back with their fills marked as handled; the
+        // account's next resync checks them against NinjaTrader.
+        public void Restore(IEnumerable<OpenTrade> trades)
+        {
+            foreach (var trade in trades)
+            {
+                open[trade.Key] = trade;
+                foreach (var applied in trade.Fills) if (applied != null) Remember(trade.Account, applied.ExecId);
+            }
+        }
+
         /// <summary>
         /// Returns false for an account and exec id pair already held; otherwise records it.
         /// </summary>
@@ -276,7 +287,16 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
         // After a disconnection, adopt the account's observed state without treating it as broker history.
         public void OnResync(string account, IEnumerable<PositionSnapshot> positions, IEnumerable<string> executionIds)
         {
-            OnResync(account, new AccountSnapshot(positions, executionIds.Select(id => new ExecutionEvidence { ExecId = id }), true));
+            OnResync(account, new AccountSnapshot(positions, executionIds.Select(id => Evidence(account, id)), true));
+        }
+
+        // An id alone carries no execution details, so an id this account's open trades applied
+        // stands for the evidence they hold; any other id stays bare.
+        public ExecutionEvidence Evidence(string account, string id)
+        {
+            var applied = open.Values.Where(x => x.Account == account).SelectMany(x => x.Fills)
+                .FirstOrDefault(x => x != null && x.ExecId == id && x.Evidence != null);
+            return applied != null ? applied.Evidence.Copy() : new ExecutionEvidence { ExecId = id };
         }
 
         public void OnResync(string account, AccountSnapshot snapshot)

@@ -158,6 +158,13 @@ namespace RenviTec.Tests
                 Engine.WaitFor(() => engine.Read("outbox.jsonl").Length == 0);
                 Assert.Contains("Sim101", engine.Read("outbox.jsonl.invalidations"));
                 Assert.Contains(engine.Events, x => x.Contains("Not sent: execution Remove invalidated 1 waiting trade(s)."));
+
+                sim.ApplyFill(Engine.Es, true, 1, 5000);
+                Engine.WaitFor(() => engine.Read("open-trades.json").Contains("\"Net\":1"));
+                engine.Dispose();
+                engine.Start().WaitStarted();
+                sim.ApplyFill(Engine.Es, false, 1, 5002);
+                Engine.WaitFor(() => engine.Read("outbox.jsonl").Length > 0);
             }
         }
 

@@ -236,6 +236,10 @@ namespace RenviTec.Tests
             Assert.False(trade.Provenance.VerifiedBy("Sim101", new AccountSnapshot(flat, history).Uncertain()));
             history[1].Price = 102;
             Assert.False(trade.Provenance.VerifiedBy("Sim101", new AccountSnapshot(flat, history)));
+
+            builder.Process(F("3", true, 1, 100, 1));
+            builder.OnResync("Sim101", new[] { new PositionSnapshot { Instrument = "ES 03-27", Net = 1, AveragePrice = 100, PointValue = 50, Currency = "USD" } }, new[] { "3" });
+            Assert.Single(builder.Process(F("4", false, 1, 101, 0)));
         }
 
         [Fact]
