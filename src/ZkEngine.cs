@@ -75,7 +75,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec {
             public void QueueResync(Account account, Action beforeApply) {
                 // Capture runs on the thread pool. If it fails, the account is still resynced on
                 // the fill thread, with an empty snapshot.
-                eventBoundary.Request(account, action => { Task.Run(() => { if (stopping) return; try { action(); } catch (Exception e) { log.Error("Could not capture NinjaTrader positions", e); Action empty = () => { if (settings.IsEnabled(account.Name) && watcher != null && watcher.IsCurrent(account)) fills.Resync(account.Name, new AccountSnapshot(new PositionSnapshot[0], new ExecutionEvidence[0], false)); }; Queue(empty); } }); }, CaptureAccount, beforeApply, (source, snapshot) => {
+                eventBoundary.Request(account, action => { Task.Run(() => { if (stopping) return; try { action(); } catch (Exception e) { log.Error("Could not capture NinjaTrader positions", e); Queue(() => { if (settings.IsEnabled(account.Name) && watcher != null && watcher.IsCurrent(account)) fills.Resync(account.Name, new AccountSnapshot(new PositionSnapshot[0], new ExecutionEvidence[0], false)); }); } }); }, CaptureAccount, beforeApply, (source, snapshot) => {
                 if (!settings.IsEnabled(source.Name) || watcher == null || !watcher.IsCurrent(source)) return;
                 fills.Resync(source.Name, snapshot);
             }, message => log.Write(message + " (" + account.Name + ")."));
