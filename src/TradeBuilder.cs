@@ -143,7 +143,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
                 {
                     // Only the new side's share of the commission goes to the fresh trade.
                     // Example: before 3, sell 5, after -2, commission 5 gives restQty 2 and fee 2.
-                    var restQty = (int)Math.Abs(f.PositionAfter);
+                    var restQty = Math.Abs(f.PositionAfter);
                     Start(f, restQty, f.Commission * restQty / f.Qty);
                 }
                 return output;
