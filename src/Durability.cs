@@ -73,13 +73,13 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
             // Running weighted average of the open position. For example, 2 held at 100 plus 3
             // bought at 110 gives (100*2 + 3*110) / 5 = 106. From flat, the fill price is used as
             // is. A missing average also falls back to the fill price.
-            decimal total = oldExposure == 0 ? fill.Price : ((PositionAveragePrice ?? fill.Price) * oldExposure + (decimal)quantity * fill.Price);
+            decimal total = oldExposure == 0 ? fill.Price : ((PositionAveragePrice ?? fill.Price) * oldExposure + quantity * fill.Price);
             PositionAveragePrice = oldExposure == 0 ? total : total / (oldExposure + quantity);
             // checked makes an overflow throw OverflowException instead of wrapping. Net is
             // positive when long and negative when short.
             Net = checked(Net + (IsLong ? quantity : -quantity));
             EntryQty = checked(EntryQty + quantity);
-            EntryValue += (decimal)quantity * fill.Price;
+            EntryValue += quantity * fill.Price;
             Commission += commission;
             // Only the first 10 ids are kept, while EntryQty and EntryValue still include every
             // entry.
@@ -91,7 +91,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
             // Exits move Net toward zero and leave PositionAveragePrice unchanged.
             Net = checked(Net - (IsLong ? quantity : -quantity));
             ExitQty = checked(ExitQty + quantity);
-            ExitValue += (decimal)quantity * fill.Price;
+            ExitValue += quantity * fill.Price;
             Commission += commission;
             string name = Helpers.Cut(fill.Name, 32);
             // Keeps distinct, non-empty exit names, each cut to 32 characters.
