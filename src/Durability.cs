@@ -51,10 +51,9 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
         }
         private void Remember(Fill fill, int quantity, bool entry)
         {
-            // Capped at 5000, the same as ExecutionEvidence.MaximumCount. Past the cap the fill
-            // still counts in the totals but leaves no evidence, and the flag keeps the trade from
-            // being Sendable.
-            if (Fills.Count >= 5000) { EvidenceLimitExceeded = true; return; }
+            // Capped at ExecutionEvidence.MaximumCount. Past the cap the fill still counts in the
+            // totals but leaves no evidence, and the flag keeps the trade from being Sendable.
+            if (Fills.Count >= ExecutionEvidence.MaximumCount) { EvidenceLimitExceeded = true; return; }
             Fills.Add(new AppliedFill
             {
                 ExecId = fill.ExecId,
@@ -138,8 +137,8 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
     public sealed class ExecutionEvidence
     {
         /// <summary>
-        /// This must stay in step with the 5000 cap in OpenTrade.Remember, or capped trades would
-        /// fail provenance completeness.
+        /// OpenTrade.Remember caps a trade's evidence at this count, so capped trades still pass
+        /// provenance completeness.
         /// </summary>
         public const int MaximumCount = 5000;
         [DataMember] public string ExecId { get; set; }
