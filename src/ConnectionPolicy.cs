@@ -73,14 +73,14 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
             switch (kind)
             {
                 case ApiKind.CodeInvalid:
-                    return "This code does not work. Make a new one: Cabinet → Platforms → NinjaTrader 8 → Connect NinjaTrader.";
+                    return UiText.CodeInvalid;
                 case ApiKind.NotPaid:
                     return "Your RenviTec plan is not active. Renew it on portal.example, then make a new code.";
                 case ApiKind.TooManyDevices:
-                    return "5 PCs are connected, the most. Disconnect one in Cabinet → Platforms → NinjaTrader 8, then make a new code.";
+                    return UiText.TooManyDevices;
                 case ApiKind.TooManyTries:
                 case ApiKind.TooMany:
-                    return "Too many tries from this internet address. Wait one hour and try again.";
+                    return UiText.TooManyTries;
                 default:
                     return "No answer from portal.example. Check the internet and click Connect again.";
             }

@@ -124,7 +124,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
                 string code;
                 if (!Helpers.NormalizeCode(input, out code))
                 {
-                    lock (stateGate) { status = ZkStatus.NotConnected; message = "This code looks wrong. It has 8 letters and numbers, like ZK-AB3D-9KXP."; }
+                    lock (stateGate) { status = ZkStatus.NotConnected; message = UiText.WrongShape; }
                     Publish();
                     return;
                 }
@@ -146,7 +146,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
                         // the settings dirty. The next pass, 15 s later, retries the write through
                         // `TrySave`.
                         status = saved ? ZkStatus.Connected : ZkStatus.Checking;
-                        message = saved ? "" : "Could not save a RenviTec file. We try again soon.";
+                        message = saved ? "" : UiText.SaveFailed;
                         nextTryMs = saved ? nowMs : nowMs + 15000;
                         backoffStep = 0;
                     }
@@ -159,8 +159,8 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
             catch (OperationCanceledException) { }
             catch (Exception error)
             {
-                log.Error("Could not save a RenviTec file. We try again soon.", error);
-                lock (stateGate) { status = ZkStatus.NotConnected; message = "Could not save a RenviTec file. We try again soon."; }
+                log.Error(UiText.SaveFailed, error);
+                lock (stateGate) { status = ZkStatus.NotConnected; message = UiText.SaveFailed; }
                 Publish();
             }
             finally { serial.Release(); }
@@ -534,7 +534,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
             // The caller holds `gate`. `dirty` is cleared only after a successful write, so a
             // failure is retried by a later `TrySave`.
             try { files.Write(path, Json.Write(data)); dirty = false; return true; }
-            catch (Exception) { log("Could not save a RenviTec file. We try again soon."); return false; }
+            catch (Exception) { log(UiText.SaveFailed); return false; }
         }
     }
 }

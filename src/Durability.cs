@@ -366,7 +366,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
                 log("Could not read saved open trades. Positions will be treated as unknown starts.");
                 return new OpenTradesState();
             }
-            catch (Exception) { log("Could not save a RenviTec file. We try again soon."); throw; }
+            catch (Exception) { log(UiText.SaveFailed); throw; }
         }
         public bool Save(OpenTradesState state)
         {
@@ -374,7 +374,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
             state.OpenTrades = state.OpenTrades ?? new List<OpenTrade>();
             // Failure is reported through the return value, not an exception.
             try { files.Write(path, Json.Write(state)); return true; }
-            catch (Exception) { log("Could not save a RenviTec file. We try again soon."); return false; }
+            catch (Exception) { log(UiText.SaveFailed); return false; }
         }
     }
 

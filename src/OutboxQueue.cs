@@ -24,7 +24,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
         /// </summary>
         public List<string> Invalidated { get { lock (gate) return invalidated.ToList(); } }
         public bool BlockAll { get { lock (gate) return blockAll; } }
-        public void LogFull() { log("Waiting list is full (500 trades). The oldest trade was dropped."); }
+        public void LogFull() { log(UiText.QueueFull); }
         // Any enqueue/remove/clear/invalidate is one transaction against reservation and upload.
         public IDisposable EnterMutation() { dispatch.Wait(); return new Release(dispatch); }
         /// <summary>
@@ -90,9 +90,9 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
                 }
                 if (bad != 0) log("Skipped " + bad + " damaged waiting-list lines.");
                 // Rows are in file order, so trimming the front keeps the newest 500.
-                if (rows.Count > 500) { rows.RemoveRange(0, rows.Count - 500); dirty = true; log("Waiting list is full (500 trades). The oldest trade was dropped."); }
+                if (rows.Count > 500) { rows.RemoveRange(0, rows.Count - 500); dirty = true; log(UiText.QueueFull); }
             }
-            catch (Exception) { log("Could not save a RenviTec file. We try again soon."); throw; }
+            catch (Exception) { log(UiText.SaveFailed); throw; }
         }
         // Durable before reported success. Identity is account+ExecId; replay cannot duplicate.
         public bool Add(TradeRecord trade)
@@ -109,7 +109,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
                     newlyAdded.Add(trade.Key); dirty = true;
                     // The dropped row also leaves newlyAdded, so no DurableAdded fires for a trade
                     // that is not on disk.
-                    if (rows.Count > 500) { var removed = rows[0]; newlyAdded.Remove(removed.Identity); rows.RemoveAt(0); log("Waiting list is full (500 trades). The oldest trade was dropped."); }
+                    if (rows.Count > 500) { var removed = rows[0]; newlyAdded.Remove(removed.Identity); rows.RemoveAt(0); log(UiText.QueueFull); }
                     result = FlushLocked();
                 }
             }
@@ -129,7 +129,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
             // The journal goes first, so rows are never written ahead of their invalidations. A
             // journal failure leaves the rows dirty.
             if (!SaveJournalLocked()) return false;
-            try { SaveRows(rows); } catch (Exception) { log("Could not save a RenviTec file. We try again soon."); return false; }
+            try { SaveRows(rows); } catch (Exception) { log(UiText.SaveFailed); return false; }
             dirty = false; var added = rows.Where(x => newlyAdded.Contains(x.Identity)).Select(x => x.Trade).ToList();
             // Trades are announced only after the write succeeds.
             newlyAdded.Clear(); foreach (var trade in added) notifications.Enqueue(trade); return true;
@@ -152,7 +152,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
         {
             if (!journalDirty) return true;
             try { files.Write(path + ".invalidations", Json.Write(new InvalidationState { Keys = invalidated.ToList(), BlockAll = blockAll })); }
-            catch (Exception) { log("Could not save a RenviTec file. We try again soon."); return false; }
+            catch (Exception) { log(UiText.SaveFailed); return false; }
             journalDirty = false; return true;
         }
         /// <summary>
@@ -210,7 +210,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
             // Identities that are not queued are ignored.
             lock (gate) { if (dirty && !FlushLocked()) return false; var keys = new HashSet<string>(identities, StringComparer.Ordinal);
                 var finalRows = rows.Where(x => !keys.Contains(x.Identity)).ToList();
-                try { SaveRows(finalRows); } catch (Exception) { log("Could not save a RenviTec file. We try again soon."); return false; }
+                try { SaveRows(finalRows); } catch (Exception) { log(UiText.SaveFailed); return false; }
                 // Memory changes only after the write succeeds, so a failed write leaves the queue
                 // as it was.
                 rows.Clear(); rows.AddRange(finalRows); return true; }

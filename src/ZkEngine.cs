@@ -122,8 +122,8 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec {
                     // violations: they are retried every 200 ms for up to 10 s. Other failures
                     // retry every 15 s and restart that 10 s clock.
                     try { Directory.CreateDirectory(folder); runningLock = new FileStream(Path.Combine(folder, "running.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); return true; }
-                    catch (IOException error) { int code = error.HResult & 0xffff; if (code == 32 || code == 33) { if (contentionStarted == 0) contentionStarted = Helpers.NowMs(); if (Helpers.NowMs() - contentionStarted >= 10000) return false; await Task.Delay(200, cancel.Token).ConfigureAwait(false); } else { contentionStarted = 0; log.Error("Could not save a RenviTec file. We try again soon.", error); await Task.Delay(15000, cancel.Token).ConfigureAwait(false); } }
-                    catch (UnauthorizedAccessException error) { contentionStarted = 0; log.Error("Could not save a RenviTec file. We try again soon.", error); await Task.Delay(15000, cancel.Token).ConfigureAwait(false); }
+                    catch (IOException error) { int code = error.HResult & 0xffff; if (code == 32 || code == 33) { if (contentionStarted == 0) contentionStarted = Helpers.NowMs(); if (Helpers.NowMs() - contentionStarted >= 10000) return false; await Task.Delay(200, cancel.Token).ConfigureAwait(false); } else { contentionStarted = 0; log.Error(UiText.SaveFailed, error); await Task.Delay(15000, cancel.Token).ConfigureAwait(false); } }
+                    catch (UnauthorizedAccessException error) { contentionStarted = 0; log.Error(UiText.SaveFailed, error); await Task.Delay(15000, cancel.Token).ConfigureAwait(false); }
                 }
                 return false;
             }
@@ -145,7 +145,7 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec {
                             outbox.DurableAdded += trade => { log.TradeClosed(trade); session.NotifyQueued(); };
                             outbox.ReadyToSend += session.NotifyQueued;
                             break;
-                        } catch (Exception error) { log.Error("Could not save a RenviTec file. We try again soon.", error); await Task.Delay(15000, cancel.Token).ConfigureAwait(false); }
+                        } catch (Exception error) { log.Error(UiText.SaveFailed, error); await Task.Delay(15000, cancel.Token).ConfigureAwait(false); }
                     }
                     // If stopping ended the loop, nothing below runs.
                     cancel.Token.ThrowIfCancellationRequested();
