@@ -334,22 +334,22 @@ namespace NinjaTrader.NinjaScript.AddOns.RenviTec
                     var appliedIds = new HashSet<string>(trade.Fills.Select(x => x.ExecId), StringComparer.Ordinal);
                     // True when an execution this trade never applied comes after its first
                     // applied entry. If that entry is not in the list, this stays false.
-                    bool firstFillRemoved = firstAppliedIndex >= 0 && instrumentExecutions.Skip(firstAppliedIndex + 1).Any(x => !appliedIds.Contains(x.ExecId));
+                    bool unappliedAfterEntry = firstAppliedIndex >= 0 && instrumentExecutions.Skip(firstAppliedIndex + 1).Any(x => !appliedIds.Contains(x.ExecId));
                     // Tolerance is 1e-9, or 1e-13 of the average price when that is larger.
                     // Example: price 5000 gives 1e-9. A missing average price always counts as
                     // changed.
                     var epsilon = Math.Max(0.000000001m, Math.Abs(trade.PositionAveragePrice ?? 0m) * 0.0000000000001m);
                     bool changed = p.Net != trade.Net || p.PointValue != trade.PointValue || p.Currency != trade.Currency
                                 || !trade.PositionAveragePrice.HasValue || Math.Abs(p.AveragePrice - trade.PositionAveragePrice.Value) > epsilon;
-                    if (changed || firstFillRemoved)
+                    if (changed || unappliedAfterEntry)
                         MakeUnknown(trade, "Not sent: the position or execution list changed; continuity of this trade is unknown.");
 
-                    foreach (var id in trade.Fills)
+                    foreach (var applied in trade.Fills)
                     {
                         // Corrections stop once the trade becomes unknown.
                         if (trade.UnknownStart) break;
-                        var remote = byExecId[id.ExecId].FirstOrDefault();
-                        if (remote != null) ApplyCorrection(trade, id, remote);
+                        var remote = byExecId[applied.ExecId].FirstOrDefault();
+                        if (remote != null) ApplyCorrection(trade, applied, remote);
                     }
                 }
                 // Unknown trades take the broker's net so later fills are judged against it.
