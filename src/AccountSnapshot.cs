@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 
 namespace NinjaTrader.NinjaScript.AddOns.RenviTec
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Security.Cryptography;
 
 namespace NinjaTrader.NinjaScript.AddOns.RenviTec
 {

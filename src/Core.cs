@@ -1,15 +1,9 @@
 namespace NinjaTrader.NinjaScript.AddOns.RenviTec
 {
     using System;
-    using System.Collections.Concurrent;
     using System.Collections.Generic;
-    using System.ComponentModel.DataAnnotations;
-    using System.Diagnostics;
     using System.Linq;
-    using System.Net.Http;
-    using System.Security.Cryptography;
     using System.Runtime.Serialization;
-    using System.Runtime.Serialization.Json;
     using System.Text;
     using System.Text.RegularExpressions;
     using System.Threading;

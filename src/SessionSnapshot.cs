@@ -1,7 +1,3 @@
-using System.Net.Http;
-using System.Windows;
-using System.Windows.Controls;
-
 namespace NinjaTrader.NinjaScript.AddOns.RenviTec
 {
     /// <summary>
